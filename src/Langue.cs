@@ -100,6 +100,7 @@ internal static class Langue
         ["Deplacer ici"] = ("Move here", "Mover aquí"),
         ["Installer ici"] = ("Install here", "Instalar aquí"),
         ["libres"] = ("free", "libres"),
+        ["{0:0.#} Go"] = ("{0:0.#} GB", "{0:0.#} GB"),
         ["Dossier d installation de ONE OPS"] = ("ONE OPS install folder", "Carpeta de instalación de ONE OPS"),
         ["Impossible d ecrire dans {0}. Choisis un autre disque ou dossier."] = ("Can't write to {0}. Pick another drive or folder.", "No se puede escribir en {0}. Elige otro disco o carpeta."),
         ["Attention : {0} libres seulement sur ce disque (environ 80 Go conseilles)."] = ("Warning: only {0} free on this drive (about 80 GB recommended).", "Atención: solo {0} libres en este disco (se recomiendan unos 80 GB)."),

@@ -7,8 +7,8 @@ namespace RedLineOps.Launcher;
 
 internal static class Program
 {
-    private const string BaseUrl = "https://game.example";
-    private const string CdnUrl = "https://cdn.game.example/fichiers";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("RLO_SERVEUR") ?? "https://game.example";
+    private static readonly string CdnUrl = Environment.GetEnvironmentVariable("RLO_CDN") ?? "https://cdn.game.example/fichiers";
     private const int EnParallele = 8;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
