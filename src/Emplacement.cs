@@ -48,18 +48,20 @@ internal static class Emplacement
             }
         }
 
-        var total = dossiers.Sum(d => Taille(d.Item1));
+        var tailles = dossiers.Select(d => Taille(d.Item1)).ToList();
+        var total = tailles.Sum();
         long fait = 0;
-        foreach (var (source, cible) in dossiers)
+        float Part() => total == 0 ? 1 : (float)fait / total;
+        for (var i = 0; i < dossiers.Count; i++)
         {
+            var (source, cible) = dossiers[i];
             Directory.CreateDirectory(cible);
             Directory.Delete(cible); // vide : Directory.Move veut une cible absente
             try
             {
-                var taille = Taille(source);
                 Directory.Move(source, cible);
-                fait += taille;
-                avancement(total == 0 ? 1 : (float)fait / total, Path.GetRelativePath(vers, cible));
+                fait += tailles[i];
+                avancement(Part(), Path.GetRelativePath(vers, cible));
                 continue;
             }
             catch (IOException) { } // autre disque : on copie
@@ -73,7 +75,7 @@ internal static class Emplacement
             {
                 File.Copy(fichier, Path.Combine(cible, Path.GetRelativePath(source, fichier)));
                 fait += new FileInfo(fichier).Length;
-                avancement(total == 0 ? 1 : (float)fait / total, Path.GetRelativePath(de, fichier));
+                avancement(Part(), Path.GetRelativePath(de, fichier));
             }
             Directory.Delete(source, true);
         }
