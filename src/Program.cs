@@ -121,8 +121,7 @@ internal static class Program
                 }
             }
 
-            var erreur = MettreAJour(jeu, fenetre);
-            return erreur;
+            return MettreAJour(jeu, fenetre);
         });
 
         // The UI thread pumps messages while the worker runs, so the window stays responsive. The
@@ -231,8 +230,8 @@ internal static class Program
             return;
         }
 
-        var dans = distant.Fichiers.FirstOrDefault(f => f.Chemin.Equals("__lanceur__", StringComparison.OrdinalIgnoreCase));
-        if (dans is null)
+        var lanceur = distant.Fichiers.FirstOrDefault(f => f.Chemin.Equals("__lanceur__", StringComparison.OrdinalIgnoreCase));
+        if (lanceur is null)
         {
             return;
         }
@@ -244,7 +243,7 @@ internal static class Program
         catch (Exception) { return; } // lanceur illisible : on continue sans se mettre à jour
         // Hashes are compared as lowercase hex, so the manifest's Empreinte must be lowercase hex
         // SHA-256 or the launcher is fetched again on every start.
-        if (Convert.ToHexString(SHA256.HashData(moi)).ToLowerInvariant() == dans.Empreinte)
+        if (Convert.ToHexString(SHA256.HashData(moi)).ToLowerInvariant() == lanceur.Empreinte)
         {
             return; // déjà à jour
         }
@@ -253,7 +252,7 @@ internal static class Program
         var neuf = Http.GetByteArrayAsync(BaseUrl + "/RedLineOps.exe").GetAwaiter().GetResult();
         // A mismatching download is silently dropped and the old launcher keeps running, so a bad
         // upload never replaces a working exe.
-        if (Convert.ToHexString(SHA256.HashData(neuf)).ToLowerInvariant() != dans.Empreinte)
+        if (Convert.ToHexString(SHA256.HashData(neuf)).ToLowerInvariant() != lanceur.Empreinte)
         {
             return; // téléchargement incomplet : on continue avec l'ancien
         }
@@ -404,16 +403,16 @@ internal static class Program
         // lists it, including subfolders.
         foreach (var fichier in Directory.EnumerateFiles(jeu, "*", SearchOption.AllDirectories))
         {
-            var relatif = Path.GetFullPath(fichier);
+            var complet = Path.GetFullPath(fichier);
             // manifest.json is kept under any subfolder, since the match is on the name ending
             // only.
-            if (relatif.EndsWith("manifest.json", StringComparison.OrdinalIgnoreCase) || connus.Contains(relatif))
+            if (complet.EndsWith("manifest.json", StringComparison.OrdinalIgnoreCase) || connus.Contains(complet))
             {
                 continue;
             }
             try
             {
-                File.Delete(relatif);
+                File.Delete(complet);
             }
             catch (Exception) { /* fichier verrouillé : on le reprendra à la prochaine mise à jour */ }
         }
