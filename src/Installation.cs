@@ -70,7 +70,7 @@ internal static class Installation
             // lanceur le retirent ici à chaque démarrage du lanceur, au
             // lieu d'en avoir deux à la suite sur le même bureau. On ne
             // supprime l'ancien que s'il pointe vers ce lanceur.
-            string autreLnk = Path.Combine(bureau, "RED LINE OPS.lnk");
+            string ancienLnk = Path.Combine(bureau, "RED LINE OPS.lnk");
 
             string? monExe = Environment.ProcessPath;
             if (monExe == null) return;
@@ -80,24 +80,23 @@ internal static class Installation
             var shellType = Type.GetTypeFromProgID("WScript.Shell");
             if (shellType == null) return;
 
-            var shell = Activator.CreateInstance(shellType);
-            if (shell == null) return;
-            dynamic raccourci = shell;
+            dynamic? shell = Activator.CreateInstance(shellType);
+            if (shell is null) return;
 
             // The Directory.Exists check keeps a folder that happens to carry the .lnk name from
             // being opened or deleted as a shortcut.
-            if (File.Exists(autreLnk) && !Directory.Exists(autreLnk))
+            if (File.Exists(ancienLnk) && !Directory.Exists(ancienLnk))
             {
                 try
                 {
-                    dynamic vieux = raccourci.CreateShortcut(autreLnk);
+                    dynamic vieux = shell.CreateShortcut(ancienLnk);
                     string cible = vieux.TargetPath;
                     // The old shortcut is removed only when its target resolves to this same
                     // executable. A shortcut with an empty or malformed target throws here and is
                     // left in place.
                     if (string.Equals(Path.GetFullPath(cible), Path.GetFullPath(monExe),
                             StringComparison.OrdinalIgnoreCase))
-                        File.Delete(autreLnk);
+                        File.Delete(ancienLnk);
                 }
                 catch (Exception) { } // raccourci illisible : on le laisse
             }
@@ -106,7 +105,7 @@ internal static class Installation
             // settings.
             if (File.Exists(lnk)) return;
 
-            dynamic nouveau = raccourci.CreateShortcut(lnk);
+            dynamic nouveau = shell.CreateShortcut(lnk);
             nouveau.TargetPath = monExe;
             // The working directory is the executable's folder, so a start from the desktop
             // behaves like a start from the install folder.
